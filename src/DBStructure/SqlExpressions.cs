@@ -1,4 +1,5 @@
 using System;
+using VDB3DBStructure;
 
 namespace DBStructure
 {

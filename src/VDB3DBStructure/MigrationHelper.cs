@@ -4,6 +4,23 @@ using System.Collections.Generic;
 namespace VDB3DBStructure
 {
     /// <summary>
+    /// Reports the progress of packing a database
+    /// </summary>
+    public delegate void PackingCallBack(int percent, string message);
+
+    /// <summary>
+    /// Desktop editions whose data file layouts the updater knows
+    /// </summary>
+    public enum FTMVersion
+    {
+        FTM2008,
+        FTM2010,
+        FTM2011,
+        FTM2012,
+        Mac02
+    }
+
+    /// <summary>
     /// Contract for converting an older database file in place; the MacN-to-WinYYYY steps each
     /// bring the file to the layout of that desktop edition.
     /// </summary>

@@ -1,9 +1,11 @@
+extern alias VDB3;
 using System;
 using System.Collections;
 using System.Data.OleDb;
 using System.Text;
 using System.Xml;
 using System.Windows.Forms;
+using DBStructure;
 
 namespace VDB3DBStructure
 {
@@ -572,7 +574,7 @@ namespace VDB3DBStructure
                 // The type name comes from _vistaDBType; a value that is not a VistaDBType member
                 // makes GetName return null, and the exception raised on it is swallowed, so the
                 // type word is left out.
-                sbOutput.Append(System.Enum.GetName(typeof(VistaDB.VistaDBType), _vistaDBType).ToString().ToUpper());
+                sbOutput.Append(System.Enum.GetName(typeof(VDB3::VistaDB.VistaDBType), _vistaDBType).ToString().ToUpper());
             }
             catch
             {

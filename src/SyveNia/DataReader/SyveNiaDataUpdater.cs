@@ -166,13 +166,12 @@ namespace SyveNia.DataReader
             {
                 tbl.ClearFilter();
                 tbl.First();
-                // The new row ID is one past the ID of the last row in table order, or 0 when the
-                // table is empty. This assumes table order is ascending by ID.
+                // The new row ID is one past the highest ID, or 0 when the table is empty.
                 Int32 maxID = -1;
 
                 while (!tbl.EndOfSet())
                 {
-                    maxID = tbl.GetInt32(0);
+                    maxID = Math.Max(maxID, tbl.GetInt32(0));
                     tbl.Next();
                 }
                 tbl.Insert();
@@ -374,8 +373,7 @@ namespace SyveNia.DataReader
             }
             factTypeTbl.Close();
 
-            // Facts still pointing at the old type ID are repointed to 88. Only the first matching
-            // fact row is changed.
+            // Facts still pointing at the old type ID are repointed to 88.
             if (factTypeID > oldEndVal && factTypeID != 88)
             {
                 //Update Fact.FactTypeID from factTypeID to 88
@@ -383,10 +381,11 @@ namespace SyveNia.DataReader
                 factTbl.Open();
                 factTbl.SetFilter(String.Concat("FactTypeID = ", factTypeID));
                 factTbl.First();
-                if (!factTbl.EndOfSet())
+                while (!factTbl.EndOfSet())
                 {
                     factTbl.PutInt32(3, 88);
                     factTbl.Post();
+                    factTbl.Next();
                 }
                 factTbl.Close();
             }
@@ -408,8 +407,7 @@ namespace SyveNia.DataReader
         public Dictionary<string, string> UpdateMediaLinks(string destDataFile, string sourceDataFile)
         {
             Dictionary<string, string> pairs = new Dictionary<string, string>();
-            // mediaDir is the bare folder name, so the keys are relative to the destination file's
-            // folder. destMediaDir is not read below.
+            // The keys lie in the destination file's media folder, the values in the source's.
             string mediaDir = FTMVersionHelper.GetMediaDirectory(Path.GetFileName(destDataFile));
             string destMediaDir = Path.Combine(Path.GetDirectoryName(destDataFile), mediaDir);
             string sourceMediaDir = Path.Combine(Path.GetDirectoryName(sourceDataFile), FTMVersionHelper.GetMediaDirectory(Path.GetFileName(sourceDataFile)));
@@ -433,7 +431,7 @@ namespace SyveNia.DataReader
                     if(idx == -1)
                     {
                         //只添加文件名
-                        newPath = Path.Combine(mediaDir, Path.GetFileName(relativePath));
+                        newPath = Path.Combine(destMediaDir, Path.GetFileName(relativePath));
                         oldpath = relativePath;
                         mediaTable.PutString(1, "~\\" + Path.GetFileName(relativePath));
                         mediaTable.Post();
@@ -442,7 +440,7 @@ namespace SyveNia.DataReader
                     {
                         // A "~\" path is taken as relative to the source media folder, so the part
                         // after those two characters is resolved against both folders.
-                        newPath = Path.Combine(mediaDir, relativePath.Substring(2));
+                        newPath = Path.Combine(destMediaDir, relativePath.Substring(2));
                         oldpath = Path.Combine(sourceMediaDir, relativePath.Substring(2));
                     }
                     hasPath = true;
@@ -464,9 +462,8 @@ namespace SyveNia.DataReader
                             do
                             {
                                 idx++;
-                                newPath = Path.Combine(mediaDir, String.Concat(Path.GetFileNameWithoutExtension(relativePath), "_", idx, ext));
-                                oldpath = relativePath;
-                                mediaTable.PutString(1, "~\\" + Path.GetFileName(relativePath));
+                                newPath = Path.Combine(destMediaDir, String.Concat(Path.GetFileNameWithoutExtension(relativePath), "_", idx, ext));
+                                mediaTable.PutString(1, "~\\" + Path.GetFileName(newPath));
                                 mediaTable.Post();
                             } while (pairs.ContainsKey(newPath));                            
                         }

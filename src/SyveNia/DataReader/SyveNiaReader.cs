@@ -1,5 +1,10 @@
 namespace SyveNia.DataReader
 {
+	/// <summary>
+	/// Reports the reader's progress in percent with a message
+	/// </summary>
+	public delegate void ThreadCallBack(int percent, string message);
+
 	public class SyveNiaReader : DBStructure.IMigrationDatabaseReader
 	{
 		private string databaseName;
@@ -26,6 +31,14 @@ namespace SyveNia.DataReader
             database.Password = this.password;
 
 			this.callBack = callBack;
+		}
+
+		/// <summary>
+		/// Gets the database the reader works on
+		/// </summary>
+		public VistaDB.VistaDBDatabase DB
+		{
+			get { return database; }
 		}
 
 		#region IMigrationDatabaseReader implementation
@@ -58,17 +71,15 @@ namespace SyveNia.DataReader
 				DBStructure.TableStructure[] tables = new DBStructure.TableStructure[arrTables == null ? 0 : arrTables.Length];
 				for (int i = 0, count = arrTables == null ? 0 : arrTables.Length; i < count; i++)
 				{
-					// Progress uses integer division, so with 3 tables the steps are 33, 66 and 99
-					// and never quite reach 100; with more than 100 tables, 100 / count is 0 and
-					// every report is 0.
+					// Progress is the share of the tables read so far, so the last table reports 100.
 					if (callBack != null)
-						callBack((100 / count) * (i + 1), string.Format("Loading schema of table {0}", arrTables[i]));
+						callBack(100 * (i + 1) / count, string.Format("Loading schema of table {0}", arrTables[i]));
 					tables[i] = GetTableStructure(arrTables[i]);
 				}
 
 				// This format has no views, so an empty array is passed to keep ViewCount and the
 				// view loops at zero.
-				DBStructure.ViewStructure[] views = new DBStructure.ViewStructure[0];
+				VDB3DBStructure.ViewStructure[] views = new VDB3DBStructure.ViewStructure[0];
 				// retrieve general information from the database
 				databaseStructure = new DBStructure.DatabaseStructure(tables, views,
 					database.Locale, database.CaseSensitive, database.Description,
@@ -90,7 +101,7 @@ namespace SyveNia.DataReader
 		/// <returns>Table structure</returns>
 		private DBStructure.TableStructure GetTableStructure(string tableName)
 		{
-			DBStructure.ColumnStructure[] columns;
+			VDB3DBStructure.ColumnStructure[] columns;
 			DBStructure.IndexStructure[] indexes;
 			DBStructure.ForeignKeyStructure[] foreignKeys;
 			DBStructure.ConstraintStructure[] constraints;
@@ -111,7 +122,7 @@ namespace SyveNia.DataReader
 			{
 				// get the columns structure
 				// for each column in the table
-				columns = new DBStructure.ColumnStructure[table.ColumnCount()];
+				columns = new VDB3DBStructure.ColumnStructure[table.ColumnCount()];
 				for (int i = 0, count = columns.Length; i < count; i++)
 				{
 					// get info about the column and format it
@@ -241,10 +252,10 @@ namespace SyveNia.DataReader
 		/// </summary>
 		/// <param name="column">columns</param>
 		/// <returns>Column structure</returns>
-		private DBStructure.ColumnStructure GetColumnStructure(VistaDB.VistaDBColumn column)
+		private VDB3DBStructure.ColumnStructure GetColumnStructure(VistaDB.VistaDBColumn column)
 		{
 			// format all the column information as a ColumnStructure
-			return new DBStructure.ColumnStructure(
+			return new VDB3DBStructure.ColumnStructure(
 					column.Name, // column name
 					column.ColumnCaption, // column caption
 					column.VistaDBType, // column type
