@@ -137,9 +137,9 @@ namespace SyveNia.Tests
 
             AssertInOrder(script,
                 "CREATE DATABASE 'shop.vdb3', PASSWORD 'pw', PAGE SIZE 8," + nl + "LCID 1033, CASE SENSITIVE TRUE, DESCRIPTION 'Shop';",
-                "CREATE TABLE [Customers]" + nl + "(" + nl + "[ID] INT NOT NULL DEFAULT '1'," + nl + "[Name] VARCHAR (30)," + nl +
+                "CREATE TABLE [Customers]" + nl + "(" + nl + "[ID] INT NOT NULL," + nl + "[Name] VARCHAR (30)," + nl +
                     "[Photo] IMAGE," + nl + "[Joined] SMALLDATETIME," + nl + "[Notes] TEXT" + nl + ");",
-                "ALTER TABLE [Customers] ALTER COLUMN [ID] INT NOT NULL DEFAULT '1' IDENTITY (1, 1);",
+                "ALTER TABLE [Customers] ALTER COLUMN [ID] INT NOT NULL IDENTITY (1, 1);",
                 "ALTER TABLE [Customers] ADD CONSTRAINT [PK_Customers] PRIMARY KEY ([ID]);",
                 "CREATE INDEX [Name_IDX] ON [Customers] ([Name] DESC);",
                 "INSERT INTO [Customers] ([ID], [Name], [Photo], [Joined], [Notes]) VALUES (1, 'O''Hara', 0x0102, '3/4/2021 12:00:00 AM', 'a'+NChar(9)+'b');",
@@ -177,6 +177,7 @@ namespace SyveNia.Tests
                 new[] { new ViewStructure("Totals", "SELECT 1", "Sums") }, 1033, false, null, 1);
 
             Assert.Equal("SELECT 1", db.Convert(1, 1033).Views[0].SqlState);
+            db.Convert(2, 1033);
             Assert.EndsWith("SET CHECK VIEW OFF;" + nl + nl + nl + "CREATE VIEW [Totals] DESCRIPTION [Sums]" + nl + "AS" + nl + "SELECT 1;",
                 db.Convert(2, 1033).GenerateSQLScript("v", null, null, false));
         }

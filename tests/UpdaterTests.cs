@@ -106,8 +106,8 @@ namespace SyveNia.Tests
 
             List<string[]> assertions = TestDb.Rows(file, "Assertion");
             Assert.Equal(3, assertions.Count);
-            Assert.Equal(new[] { "1", "1", "8", "4", "6", "1901", null, "1", "0" }, assertions[1]);
-            Assert.Equal(new[] { "2", "2", "7", "3", "5", "1900", null, "1", "1" }, assertions[2]);
+            Assert.Equal(new[] { "1", "1", "41", "4", "6", "1901", null, "1", "0" }, assertions[1]);
+            Assert.Equal(new[] { "2", "2", "40", "3", "5", "1900", null, "1", "1" }, assertions[2]);
             List<string[]> facts = TestDb.Rows(file, "Fact");
             Assert.DoesNotContain("SourceLinkedCounts", facts[0]);
             Assert.Equal(new[] { "2", "1" }, facts.GetRange(1, 2).ConvertAll(row => row[6]));
@@ -115,6 +115,12 @@ namespace SyveNia.Tests
             List<string[]> places = TestDb.Rows(file, "Place");
             Assert.Equal(new[] { "ID", "Name", "Geo1", "Geo2", "Geo3", "Geo4", "Country", "Code", "Latitude", "Longitude" }, places[0]);
             Assert.Equal(new[] { "1", "Oslo", null, null, null, null, null, null, null, null }, places[1]);
+
+            // an Assertion table without its last column: the copy fails, and the Fact table keeps its columns
+            file = FamilyDb("5|FileVersion|20090330");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<column name=\"Evidence\" type=\"Int32\" width=\"0\" />", ""));
+            Assert.Throws<IndexOutOfRangeException>(() => Update(file, updater => updater.Mac1ToWin2008()));
+            Assert.Contains("SourceLinkedCounts", TestDb.Rows(file, "Fact")[0]);
         }
 
         [Fact]
@@ -165,6 +171,8 @@ namespace SyveNia.Tests
                 TestDb.Rows(file, "MediaFile").GetRange(1, 4).ConvertAll(row => row[1]));
 
             Assert.Null(Update(FamilyDb(), updater => updater.UpdateMediaLinks(Path.Combine(folder, "Tree.ftm"), "/src/Old.ftm")));
+            Assert.ThrowsAny<Exception>(() => Update(FamilyDb(new string[0], Initiatory, "1|a.jpg", "2|"),
+                updater => updater.UpdateMediaLinks(Path.Combine(folder, "Tree.ftm"), "/src/Old.ftm")));
         }
 
         [Fact]

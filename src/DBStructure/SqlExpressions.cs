@@ -37,7 +37,7 @@ namespace DBStructure
         public const string PrimaryKey			= "PRIMARY KEY";
         public const string Unique				= "UNIQUE";
         public const string Clustered			= "CLUSTERED";
-        public const string NotClustered		= "NUNCLUSTERED";
+        public const string NotClustered		= "NONCLUSTERED";
         public const string Ascending			= "ASC";
         public const string Descending			= "DESC";
         public const string Add					= "ADD";

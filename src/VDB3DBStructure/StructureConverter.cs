@@ -70,12 +70,13 @@ namespace VDB3DBStructure
         /// <summary>
         /// Creates ColumnStructure from a VistaDB data type.
         /// </summary>
+        /// <param name="defaultValue">The start value of an identity column, else the default value</param>
         public ColumnStructure(string columnName, string caption, VistaDB.VistaDBType type, int width, int codePage,
             bool identity, string stepExpr, string defaultValue, bool useDefaultInUpdate,
             bool allowNull, string description,
             bool readOnly, bool compressed, bool encrypted, bool hidden)
-            : this(columnName, caption, width, codePage, identity, stepExpr, defaultValue,
-            defaultValue, useDefaultInUpdate, allowNull, description, readOnly, compressed, encrypted, hidden)
+            : this(columnName, caption, width, codePage, identity, stepExpr, identity ? defaultValue : null,
+            identity ? null : defaultValue, useDefaultInUpdate, allowNull, description, readOnly, compressed, encrypted, hidden)
         {
             _vistaDBType = (int)type;
             // Indexes the map by the enum's integer value, so only VistaDB types whose value is
@@ -1219,10 +1220,7 @@ namespace VDB3DBStructure
 
 			sbState.Append(_sqlState);
 
-			// The wrapped text replaces this object's own _sqlState as well as being returned, so
-			// calling this again would wrap the statement a second time.
-			_sqlState = sbState.ToString();
-			return _sqlState;
+			return sbState.ToString();
 		}
 
 		public void Save(XmlDocument xmlDoc, XmlNode xmlNode)

@@ -221,7 +221,7 @@ namespace SyveNia.DataReader
                     assertionTable.Insert();
                     assertionTable.PutInt32(assertionID, factID);
                     assertionTable.PutInt32(factE, factID);
-                    assertionTable.PutInt32(objectID1E, factTable.GetInt32(linkTableIDIDX));
+                    assertionTable.PutInt32(objectID1E, factTable.GetInt32(linkID));
                     assertionTable.PutInt32(objectID2E, factTable.GetInt32(placeID));
                     assertionTable.PutInt32(factTypeIDE, factTable.GetInt32(factTypeIDIDX));
                     assertionTable.PutString(timeframeE, factTable.GetString(timeframe));
@@ -237,7 +237,7 @@ namespace SyveNia.DataReader
                     factTable.Next();
                 }
             }
-            catch { }
+            catch { throw; }
             factTable.Close();
             // SourceLinkedCounts is dropped only after the copy loop has closed the table.
             factTable.AlterTable();
@@ -402,7 +402,7 @@ namespace SyveNia.DataReader
 
         /// <summary>
         /// Returns a map from each destination media path to its source path, or null when no media
-        /// rows exist or all of them fail. Stored paths are rewritten to the "~\" relative form.
+        /// rows exist. Stored paths are rewritten to the "~\" relative form.
         /// </summary>
         public Dictionary<string, string> UpdateMediaLinks(string destDataFile, string sourceDataFile)
         {
@@ -475,9 +475,9 @@ namespace SyveNia.DataReader
                     mediaTable.Next();
                 }
             }
-            catch (Exception)
+            finally
             {
-
+                mediaTable.Close();
             }
             if (pairs != null && pairs.Count > 0)
                 return pairs;
@@ -511,6 +511,7 @@ namespace SyveNia.DataReader
                  if (!fltbl.IsIndexExists("Fact_Composite_Type_IDX"))
                     fltbl.CreateIndex("Fact_Composite_Type_IDX", "LinkID;LinkTableID;FactTypeID;Preferred", VDBIndexOption.Default, false, 0);
 
+                fltbl.Close();
                 fltbl = new VistaDBTable(DB, "Person");
                 if (!fltbl.Opened)
                     fltbl.Open();
@@ -518,6 +519,7 @@ namespace SyveNia.DataReader
                     fltbl.CreateIndex("Person_NameFactID_IDX", "NameFactID", VDBIndexOption.Default, false, 0);
 
 
+                fltbl.Close();
                 fltbl = new VistaDBTable(DB, "SourceLink");
                 if (!fltbl.Opened)
                     fltbl.Open();
@@ -530,6 +532,7 @@ namespace SyveNia.DataReader
                 if (!fltbl.IsIndexExists("SourceLink_Composite_IDX"))
                     fltbl.CreateIndex("SourceLink_Composite_IDX", "LinkID;LinkTableID;SourceID", VDBIndexOption.Default, false, 0);
 
+                fltbl.Close();
                 fltbl = new VistaDBTable(DB, "MediaLink");
                 if (!fltbl.Opened)
                     fltbl.Open();
@@ -543,6 +546,7 @@ namespace SyveNia.DataReader
                     fltbl.CreateIndex("MediaLink_Composite_IDX", "LinkID;LinkTableID;MediaFileID", VDBIndexOption.Default, false, 0);
 
 
+                fltbl.Close();
                 fltbl = new VistaDBTable(DB, "Note");
                 if (!fltbl.Opened)
                     fltbl.Open();
@@ -552,6 +556,7 @@ namespace SyveNia.DataReader
                     fltbl.DropIndex("Note_LinkTableID_IDX");
                 if (!fltbl.IsIndexExists("Note_Composite_IDX"))
                     fltbl.CreateIndex("Note_Composite_IDX", "LinkID;LinkTableID", VDBIndexOption.Default, false, 0);
+                fltbl.Close();
                
             }
             catch (Exception)
