@@ -15,8 +15,8 @@ namespace SyveNia.DataReader
         #region Private Fields
 
         VistaDB.VistaDBDatabase DB = null;
-        String mimgFileVersion = null;
-        Int32 mimgFileRevision = 0;
+        String fileVersion = null;
+        Int32 fileRevision = 0;
 
         #endregion
 
@@ -44,38 +44,38 @@ namespace SyveNia.DataReader
         {
             get
             {
-                if (mimgFileVersion == null)
+                if (fileVersion == null)
                 {
                     VistaDBTable tbl = new VistaDBTable(DB, "Setting");
                     tbl.Open();
                     tbl.SetFilter("Name = 'FileVersion'");
                     tbl.First();
-                    mimgFileVersion = tbl.GetString(2);
+                    fileVersion = tbl.GetString(2);
                     tbl.ResetFilter();
                     tbl.SetFilter("Name = 'FileRevision'");
                     tbl.First();
                     String revision = tbl.GetString(2);
                     // A revision equal to the version string is stored as -1. A revision that does
                     // not parse as a number leaves 0.
-                    if (revision == this.mimgFileVersion)
+                    if (revision == this.fileVersion)
                     {
-                        mimgFileRevision = -1;
+                        fileRevision = -1;
                     }
                     else
-                        Int32.TryParse(revision, out mimgFileRevision);
+                        Int32.TryParse(revision, out fileRevision);
 
                     tbl.ResetFilter();
                     tbl.Close();
                 }
-                return mimgFileVersion;
+                return fileVersion;
             }
         }
 
         
 
-    public Int32 FileRevision
+        public Int32 FileRevision
         {
-            get { return this.mimgFileRevision; }
+            get { return this.fileRevision; }
         }
 
         public void PackDatabase(String fileName, String password, PackingCallBack callback)
@@ -211,33 +211,29 @@ namespace SyveNia.DataReader
             factTable.First();
             // Column positions in the old Fact layout. Assertion ID and FactID both take the
             // fact's ID.
-            int factID = 0, factIDIDX = 0, linkID = 6, linkTableIDIDX = 7, placeID = 8, factTypeIDIDX = 9, timeframe = 10, preferred = 13;
+            int factID = 0, factIDIDX = 0, linkID = 6, placeID = 8, factTypeIDIDX = 9, timeframe = 10, preferred = 13;
             int assertionID = 0, factE = 1, objectID1E = 2, objectID2E = 3, factTypeIDE = 4, timeframeE = 5, preferredE = 7, evidenceE = 8;
-            try
+            while (!factTable.EndOfSet())
             {
-                while (!factTable.EndOfSet())
-                {
-                    factID = factTable.GetInt32(factIDIDX);
-                    assertionTable.Insert();
-                    assertionTable.PutInt32(assertionID, factID);
-                    assertionTable.PutInt32(factE, factID);
-                    assertionTable.PutInt32(objectID1E, factTable.GetInt32(linkID));
-                    assertionTable.PutInt32(objectID2E, factTable.GetInt32(placeID));
-                    assertionTable.PutInt32(factTypeIDE, factTable.GetInt32(factTypeIDIDX));
-                    assertionTable.PutString(timeframeE, factTable.GetString(timeframe));
-                    assertionTable.PutInt32(preferredE, 1);
-                    assertionTable.PutInt32(evidenceE, factTable.GetInt32(preferred));
-                    assertionTable.Post();
+                factID = factTable.GetInt32(factIDIDX);
+                assertionTable.Insert();
+                assertionTable.PutInt32(assertionID, factID);
+                assertionTable.PutInt32(factE, factID);
+                assertionTable.PutInt32(objectID1E, factTable.GetInt32(linkID));
+                assertionTable.PutInt32(objectID2E, factTable.GetInt32(placeID));
+                assertionTable.PutInt32(factTypeIDE, factTable.GetInt32(factTypeIDIDX));
+                assertionTable.PutString(timeframeE, factTable.GetString(timeframe));
+                assertionTable.PutInt32(preferredE, 1);
+                assertionTable.PutInt32(evidenceE, factTable.GetInt32(preferred));
+                assertionTable.Post();
 
-                    // After its assertion is written, each fact's LinkID is overwritten with its
-                    // own ID.
-                    factTable.PutInt32(linkID, factID);
-                    factTable.Post();
+                // After its assertion is written, each fact's LinkID is overwritten with its
+                // own ID.
+                factTable.PutInt32(linkID, factID);
+                factTable.Post();
 
-                    factTable.Next();
-                }
+                factTable.Next();
             }
-            catch { throw; }
             factTable.Close();
             // SourceLinkedCounts is dropped only after the copy loop has closed the table.
             factTable.AlterTable();
@@ -491,78 +487,71 @@ namespace SyveNia.DataReader
         /// </summary>
         public void UpdateIndexes()
         {
-            try
-            {
-                VistaDBTable fltbl = new VistaDBTable(DB, "Fact");
-                if (!fltbl.Opened)
-                    fltbl.Open();
-                if (fltbl.IsIndexExists("Fact_FactTypeID_IDX"))
-                    fltbl.DropIndex("Fact_FactTypeID_IDX");
-                if (fltbl.IsIndexExists("Fact_LinkID_IDX"))
-                    fltbl.DropIndex("Fact_LinkID_IDX");
-                if (fltbl.IsIndexExists("Fact_LinkTableID_IDX"))
-                    fltbl.DropIndex("Fact_LinkTableID_IDX");
-                if (fltbl.IsIndexExists("Fact_Preferred_IDX"))
-                    fltbl.DropIndex("Fact_Preferred_IDX");
-                 if (!fltbl.IsIndexExists("Fact_AssertionPlaceID_IDX"))
-                    fltbl.CreateIndex("Fact_AssertionPlaceID_IDX", "AssertionPlaceID", VDBIndexOption.Default, false, 0);
-                 if (!fltbl.IsIndexExists("Fact_Composite_IDX"))
-                    fltbl.CreateIndex("Fact_Composite_IDX", "LinkID;LinkTableID;Preferred;FactTypeID", VDBIndexOption.Default, false, 0);
-                 if (!fltbl.IsIndexExists("Fact_Composite_Type_IDX"))
-                    fltbl.CreateIndex("Fact_Composite_Type_IDX", "LinkID;LinkTableID;FactTypeID;Preferred", VDBIndexOption.Default, false, 0);
+            VistaDBTable fltbl = new VistaDBTable(DB, "Fact");
+            if (!fltbl.Opened)
+                fltbl.Open();
+            if (fltbl.IsIndexExists("Fact_FactTypeID_IDX"))
+                fltbl.DropIndex("Fact_FactTypeID_IDX");
+            if (fltbl.IsIndexExists("Fact_LinkID_IDX"))
+                fltbl.DropIndex("Fact_LinkID_IDX");
+            if (fltbl.IsIndexExists("Fact_LinkTableID_IDX"))
+                fltbl.DropIndex("Fact_LinkTableID_IDX");
+            if (fltbl.IsIndexExists("Fact_Preferred_IDX"))
+                fltbl.DropIndex("Fact_Preferred_IDX");
+            if (!fltbl.IsIndexExists("Fact_AssertionPlaceID_IDX"))
+                fltbl.CreateIndex("Fact_AssertionPlaceID_IDX", "AssertionPlaceID", VDBIndexOption.Default, false, 0);
+            if (!fltbl.IsIndexExists("Fact_Composite_IDX"))
+                fltbl.CreateIndex("Fact_Composite_IDX", "LinkID;LinkTableID;Preferred;FactTypeID", VDBIndexOption.Default, false, 0);
+            if (!fltbl.IsIndexExists("Fact_Composite_Type_IDX"))
+                fltbl.CreateIndex("Fact_Composite_Type_IDX", "LinkID;LinkTableID;FactTypeID;Preferred", VDBIndexOption.Default, false, 0);
 
-                fltbl.Close();
-                fltbl = new VistaDBTable(DB, "Person");
-                if (!fltbl.Opened)
-                    fltbl.Open();
-                if (!fltbl.IsIndexExists("Person_NameFactID_IDX"))
-                    fltbl.CreateIndex("Person_NameFactID_IDX", "NameFactID", VDBIndexOption.Default, false, 0);
+            fltbl.Close();
+            fltbl = new VistaDBTable(DB, "Person");
+            if (!fltbl.Opened)
+                fltbl.Open();
+            if (!fltbl.IsIndexExists("Person_NameFactID_IDX"))
+                fltbl.CreateIndex("Person_NameFactID_IDX", "NameFactID", VDBIndexOption.Default, false, 0);
 
 
-                fltbl.Close();
-                fltbl = new VistaDBTable(DB, "SourceLink");
-                if (!fltbl.Opened)
-                    fltbl.Open();
-                if (fltbl.IsIndexExists("SourceLink_LinkID_IDX"))
-                    fltbl.DropIndex("SourceLink_LinkID_IDX");
-                if (fltbl.IsIndexExists("SourceLink_LinkTableID_IDX"))
-                    fltbl.DropIndex("SourceLink_LinkTableID_IDX");
-                if (!fltbl.IsIndexExists("SourceLink_SourceID_IDX"))
-                    fltbl.CreateIndex("SourceLink_SourceID_IDX", "SourceID", VDBIndexOption.Default, false, 0);
-                if (!fltbl.IsIndexExists("SourceLink_Composite_IDX"))
-                    fltbl.CreateIndex("SourceLink_Composite_IDX", "LinkID;LinkTableID;SourceID", VDBIndexOption.Default, false, 0);
+            fltbl.Close();
+            fltbl = new VistaDBTable(DB, "SourceLink");
+            if (!fltbl.Opened)
+                fltbl.Open();
+            if (fltbl.IsIndexExists("SourceLink_LinkID_IDX"))
+                fltbl.DropIndex("SourceLink_LinkID_IDX");
+            if (fltbl.IsIndexExists("SourceLink_LinkTableID_IDX"))
+                fltbl.DropIndex("SourceLink_LinkTableID_IDX");
+            if (!fltbl.IsIndexExists("SourceLink_SourceID_IDX"))
+                fltbl.CreateIndex("SourceLink_SourceID_IDX", "SourceID", VDBIndexOption.Default, false, 0);
+            if (!fltbl.IsIndexExists("SourceLink_Composite_IDX"))
+                fltbl.CreateIndex("SourceLink_Composite_IDX", "LinkID;LinkTableID;SourceID", VDBIndexOption.Default, false, 0);
 
-                fltbl.Close();
-                fltbl = new VistaDBTable(DB, "MediaLink");
-                if (!fltbl.Opened)
-                    fltbl.Open();
-                if (fltbl.IsIndexExists("MediaLink_LinkID_IDX"))
-                    fltbl.DropIndex("MediaLink_LinkID_IDX");
-                if (fltbl.IsIndexExists("MediaLink_LinkTableID_IDX"))
-                    fltbl.DropIndex("MediaLink_LinkTableID_IDX");
-                if (fltbl.IsIndexExists("MediaLink_SourceID_IDX"))
-                    fltbl.DropIndex("MediaLink_SourceID_IDX");
-                if (!fltbl.IsIndexExists("MediaLink_Composite_IDX"))
-                    fltbl.CreateIndex("MediaLink_Composite_IDX", "LinkID;LinkTableID;MediaFileID", VDBIndexOption.Default, false, 0);
+            fltbl.Close();
+            fltbl = new VistaDBTable(DB, "MediaLink");
+            if (!fltbl.Opened)
+                fltbl.Open();
+            if (fltbl.IsIndexExists("MediaLink_LinkID_IDX"))
+                fltbl.DropIndex("MediaLink_LinkID_IDX");
+            if (fltbl.IsIndexExists("MediaLink_LinkTableID_IDX"))
+                fltbl.DropIndex("MediaLink_LinkTableID_IDX");
+            if (fltbl.IsIndexExists("MediaLink_SourceID_IDX"))
+                fltbl.DropIndex("MediaLink_SourceID_IDX");
+            if (!fltbl.IsIndexExists("MediaLink_Composite_IDX"))
+                fltbl.CreateIndex("MediaLink_Composite_IDX", "LinkID;LinkTableID;MediaFileID", VDBIndexOption.Default, false, 0);
 
 
-                fltbl.Close();
-                fltbl = new VistaDBTable(DB, "Note");
-                if (!fltbl.Opened)
-                    fltbl.Open();
-                if (fltbl.IsIndexExists("Note_LinkID_IDX"))
-                    fltbl.DropIndex("Note_LinkID_IDX");
-                if (fltbl.IsIndexExists("Note_LinkTableID_IDX"))
-                    fltbl.DropIndex("Note_LinkTableID_IDX");
-                if (!fltbl.IsIndexExists("Note_Composite_IDX"))
-                    fltbl.CreateIndex("Note_Composite_IDX", "LinkID;LinkTableID", VDBIndexOption.Default, false, 0);
-                fltbl.Close();
-               
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            fltbl.Close();
+            fltbl = new VistaDBTable(DB, "Note");
+            if (!fltbl.Opened)
+                fltbl.Open();
+            if (fltbl.IsIndexExists("Note_LinkID_IDX"))
+                fltbl.DropIndex("Note_LinkID_IDX");
+            if (fltbl.IsIndexExists("Note_LinkTableID_IDX"))
+                fltbl.DropIndex("Note_LinkTableID_IDX");
+            if (!fltbl.IsIndexExists("Note_Composite_IDX"))
+                fltbl.CreateIndex("Note_Composite_IDX", "LinkID;LinkTableID", VDBIndexOption.Default, false, 0);
+            fltbl.Close();
+           
         }
         #endregion
 
