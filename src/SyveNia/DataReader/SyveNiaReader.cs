@@ -325,9 +325,9 @@ namespace SyveNia.DataReader
 			int onUpdate = 0;
 			int onDelete = 0;
 			// Only the cascade flags are mapped: 1 means cascade, and 0 covers every other option.
-			if (((int)options & (int)VistaDB.VistaDBDatabase.VDBForeignKeyOptions.ON_UPDATE_CASCADE) != 0)
+			if ((options & VistaDB.VistaDBDatabase.VDBForeignKeyOptions.ON_UPDATE_CASCADE) != 0)
 				onUpdate = 1;
-			if (((int)options & (int)VistaDB.VistaDBDatabase.VDBForeignKeyOptions.ON_DELETE_CASCADE) != 0)
+			if ((options & VistaDB.VistaDBDatabase.VDBForeignKeyOptions.ON_DELETE_CASCADE) != 0)
 				onDelete = 1;
 
 			// format the given information as a ForeignKeyStructure
@@ -352,10 +352,10 @@ namespace SyveNia.DataReader
 			// get constraint and constraint description (with error message)
 			// and format thiem as a ConstraintStructure
 			string expression = table.GetConstraint(constraintName);
-			string expressionDdescription = table.GetConstraintDescription(constraintName);
+			string expressionDescription = table.GetConstraintDescription(constraintName);
 
             return new DBStructure.ConstraintStructure(
-              constraintName, expression, expressionDdescription);
+              constraintName, expression, expressionDescription);
 		}
 
 		/// <summary>
@@ -387,8 +387,7 @@ namespace SyveNia.DataReader
             VistaDB.VistaDBTable table = new VistaDB.VistaDBTable(database, tableName);            
             // The TableReader opens the table; the caller must call Close if it stops before
             // reaching the end of the rows.
-            TableReader tableReader = new TableReader(table);
-			return tableReader;
+            return new TableReader(table);
 		}
 
 		/// <summary>
