@@ -113,7 +113,7 @@ namespace VDB3DBStructure
         {
 			// The lookup uses the upper-cased name because the keys of _sGenericTypes are stored
 			// in upper case and this Hashtable compares case-sensitively.
-			object obType = _sGenericTypes[sqlType.ToString().ToUpper()];
+			object obType = _sGenericTypes[sqlType.ToUpper()];
 			// A type name missing from the table gives the Unknown code 31, and the column starts
 			// unchecked so it is left out of the script by default.
 			if (obType == null)
@@ -575,7 +575,7 @@ namespace VDB3DBStructure
                 // The type name comes from _vistaDBType; a value that is not a VistaDBType member
                 // makes GetName return null, and the exception raised on it is swallowed, so the
                 // type word is left out.
-                sbOutput.Append(System.Enum.GetName(typeof(VDB3::VistaDB.VistaDBType), _vistaDBType).ToString().ToUpper());
+                sbOutput.Append(System.Enum.GetName(typeof(VDB3::VistaDB.VistaDBType), _vistaDBType).ToUpper());
             }
             catch
             {
