@@ -65,7 +65,7 @@ namespace DBStructure
         public const char CloseSquareBracket    = ']';
         public const char OpenBracket       = '(';
         public const char CloseBracket      = ')';
-        public const char Point             = ',';
+        public const char Comma             = ',';
         public const char SingleQuote       = '\'';
         public const char Divider           = ';';
         public const char Plus              = '+';
@@ -355,30 +355,30 @@ namespace DBStructure
             ret.Append(SqlExpressions.ValidateNCharValue(fileName));
             if (string.IsNullOrEmpty(password) == false)
             {
-                ret.Append(SqlExpressions.Point);
+                ret.Append(SqlExpressions.Comma);
                 ret.Append(SqlExpressions.Space);
                 ret.Append(SqlExpressions.Password);
                 ret.Append(SqlExpressions.Space);
                 ret.Append(SqlExpressions.ValidateNCharValue(password));
             }
-            ret.Append(SqlExpressions.Point);
+            ret.Append(SqlExpressions.Comma);
             ret.Append(SqlExpressions.Space);
             ret.Append(SqlExpressions.PageSize);
             ret.Append(SqlExpressions.Space);
             ret.Append(clusterSize.ToString());
-            ret.Append(SqlExpressions.Point);
+            ret.Append(SqlExpressions.Comma);
             ret.Append(Environment.NewLine);
             ret.Append(SqlExpressions.LCID);
             ret.Append(SqlExpressions.Space);
             ret.Append(lcid.ToString());
-            ret.Append(SqlExpressions.Point);
+            ret.Append(SqlExpressions.Comma);
             ret.Append(SqlExpressions.Space);
             ret.Append(SqlExpressions.CaseSensitive);
             ret.Append(SqlExpressions.Space);
             ret.Append(caseSensitive ? SqlExpressions.True : SqlExpressions.False);
             if (string.IsNullOrEmpty(description) == false)
             {
-                ret.Append(SqlExpressions.Point);
+                ret.Append(SqlExpressions.Comma);
                 ret.Append(SqlExpressions.Space);
                 ret.Append(SqlExpressions.Description);
                 ret.Append(SqlExpressions.Space);

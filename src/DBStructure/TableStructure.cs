@@ -142,7 +142,7 @@ namespace DBStructure
             {
                 if (column.Checked) columnScripts.Add(column.GenerateSQLScript(false));
             }
-            ret.Append(string.Join(SqlExpressions.Point + Environment.NewLine, columnScripts));
+            ret.Append(string.Join(SqlExpressions.Comma + Environment.NewLine, columnScripts));
             ret.Append(Environment.NewLine).Append(SqlExpressions.CloseBracket).Append(SqlExpressions.Divider);
             statements.Add(ret.ToString());
 
@@ -165,7 +165,7 @@ namespace DBStructure
             }
             string header = string.Concat(SqlExpressions.Insert, SqlExpressions.Space, SqlExpressions.Into,
                 SqlExpressions.Space, Bracket(name), SqlExpressions.Space, SqlExpressions.OpenBracket,
-                string.Join(SqlExpressions.Point + " ", columnNames), SqlExpressions.CloseBracket,
+                string.Join(SqlExpressions.Comma + " ", columnNames), SqlExpressions.CloseBracket,
                 SqlExpressions.Space, SqlExpressions.Values, SqlExpressions.Space, SqlExpressions.OpenBracket);
 
             IMigrationTableReader tableReader = dbReader.OpenTable(sourceName);
@@ -182,7 +182,7 @@ namespace DBStructure
                         j++;
                     }
                 }
-                statements.Add(string.Concat(header, string.Join(SqlExpressions.Point + " ", values),
+                statements.Add(string.Concat(header, string.Join(SqlExpressions.Comma + " ", values),
                     SqlExpressions.CloseBracket, SqlExpressions.Divider));
             }
         }
@@ -314,7 +314,7 @@ namespace DBStructure
                 names[i] = Bracket(names[i].Trim());
                 if (order != null) names[i] += SqlExpressions.Space + order;
             }
-            return string.Join(SqlExpressions.Point + " ", names);
+            return string.Join(SqlExpressions.Comma + " ", names);
         }
 
         private static string Bracket(string name)
